@@ -1,0 +1,45 @@
+using System.Net.Http;
+
+namespace ExcelMarketFeedRTD
+{
+    class ExcelMarketDataGateway
+    {
+        private readonly HttpClient httpClient;
+        /// <summary>
+        /// Stays null until StartStats is called.
+        /// </summary>
+        private Stats stats;
+
+        public ExcelMarketDataGateway()
+        {
+            // One client is shared by update checks and statistics reporting for the life of the
+            // gateway.
+            httpClient = new HttpClient();
+        }
+
+        /// <summary>
+        /// Get AddIn Configuration
+        /// </summary>
+        public AddInConfig LoadAddInConfig()
+        {
+            return AddInConfig.CreateDefault();
+        }
+
+        /// <summary>
+        /// Check if new add-in version is available
+        /// </summary>
+        /// <param name="downloadUrl">Download URL</param>
+        public bool TryGetLatestAvailableVersion(AddInConfig config, out string downloadUrl)
+        {
+            var updateChecker = new UpdateChecker();
+            return updateChecker.TryGetLatestAvailableVersion(httpClient, config, out downloadUrl);
+        }
+
+        public void StartStats(AddInConfig config)
+        {
+            // Each call replaces the previous Stats instance without stopping it.
+            stats = new Stats(config, httpClient);
+            stats.Start();
+        }
+    }
+}
