@@ -1,4 +1,5 @@
 using System.Net.Http;
+using Newtonsoft.Json;
 
 namespace ExcelMarketFeedRTD
 {
@@ -18,11 +19,15 @@ namespace ExcelMarketFeedRTD
         }
 
         /// <summary>
-        /// Get AddIn Configuration
+        /// Get AddIn Configuration: config.json in ApplicationDataDir, where it exists, over the defaults.
         /// </summary>
         public AddInConfig LoadAddInConfig()
         {
-            return AddInConfig.CreateDefault();
+            var config = AddInConfig.CreateDefault();
+            var path = Path.Combine(config.ApplicationDataDir, "config.json");
+            if (File.Exists(path))
+                JsonConvert.PopulateObject(File.ReadAllText(path), config);
+            return config;
         }
 
         /// <summary>

@@ -39,7 +39,7 @@ public class ExcelMarketFeedAddIn : IExcelAddIn
             .Enrich.FromLogContext()
             .Enrich.WithThreadId()
             .WriteTo.Console(outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{ThreadId}] [{Level:u3}] ({SourceContext}) {Message:lj}{NewLine}{Exception}")
-            .WriteTo.File(Path.Join(Config.LogsDir, "log-.log"), outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{ThreadId}] [{Level:u3}] ({SourceContext}) {Message:lj}{NewLine}{Exception}", rollingInterval: RollingInterval.Day)
+            .WriteTo.File(Path.Combine(Config.LogsDir, "log-.log"), outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{ThreadId}] [{Level:u3}] ({SourceContext}) {Message:lj}{NewLine}{Exception}", rollingInterval: RollingInterval.Day)
             .CreateLogger();
     }
 

@@ -8,7 +8,7 @@ namespace ExcelMarketFeedRTD
     using Timer = System.Timers.Timer;
 
     /// <summary>
-    /// Posts usage figures every 30 seconds once Start is called; one random session id tags every
+    /// Posts usage figures every StatsUpdateInterval once Start is called; one random session id tags every
     /// report from this instance.
     /// </summary>
     internal class Stats
@@ -21,9 +21,9 @@ namespace ExcelMarketFeedRTD
 
         public Stats(AddInConfig config, System.Net.Http.HttpClient httpClient)
         {
-            // AutoReset keeps the timer firing every 30000 ms until the process ends; nothing here
-            // stops it.
-            this.updateTimer = new Timer(30 * 1000);
+            // AutoReset keeps the timer firing every StatsUpdateInterval until the process ends;
+            // nothing here stops it.
+            this.updateTimer = new Timer(config.StatsUpdateInterval.TotalMilliseconds);
             this.updateTimer.AutoReset = true;
             this.updateTimer.Elapsed += UpdateTimer_Elapsed;
             this.config = config;
