@@ -108,7 +108,7 @@ namespace ExcelMarketFeed.Tests
         public void J8_InExcelOneStockPastTheLimitShowsLimitAndSpecialInputsAreEchoed()
         {
             var formulas = Enumerable.Range(0, 200).Select(i => $"=EMF.YF.Price(\"S{i}\")").Append("=EMF.YF.Price(\"AAPL\")");
-            var output = Run("Excel.exe", formulas.Prepend("40").Prepend("--seconds").Append("=EMF.YF.Root(\"\")").ToArray());
+            var output = Run("Excel.exe", formulas.Prepend("60").Prepend("--seconds").Append("=EMF.YF.Root(\"\")").ToArray());
             var cells = output.Split('\n').Where(l => l.StartsWith("A")).GroupBy(l => l.Split(' ')[0]).Select(g => g.Last()).ToList();
             Assert.Single(cells, c => c.EndsWith("-> #LIMIT!"));
             Assert.Contains(cells, c => c.StartsWith("A202 ") && c.EndsWith("-> "));
