@@ -13,8 +13,7 @@ namespace ExcelDna.Integration
     [AttributeUsage(AttributeTargets.Method)]
     public class ExcelFunctionAttribute : Attribute
     {
-        public ExcelFunctionAttribute(string description) { Description = description; }
-        public string Description { get; }
+        public ExcelFunctionAttribute(string description) { }
         public string Name { get; set; }
     }
 
