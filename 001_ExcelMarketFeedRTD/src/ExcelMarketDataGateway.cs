@@ -46,5 +46,10 @@ namespace ExcelMarketFeedRTD
             stats = new Stats(config, httpClient);
             stats.Start();
         }
+
+        public void StopStats()
+        {
+            stats?.Stop();
+        }
     }
 }

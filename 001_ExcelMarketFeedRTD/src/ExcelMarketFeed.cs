@@ -52,17 +52,16 @@ public class ExcelMarketFeedAddIn : IExcelAddIn
 
         YahooService = new Yahoo.YahooFinanceService(Yahoo.YahooFacade.CreateDefault());
         gateway = new ExcelMarketDataGateway();
-        // Limits is built here from the default Config, before the stored config is loaded below.
-        Limits = new SymbolsLimits(YahooService, Config);
 
         // Both directories must exist before the gateway loads the stored config and before the
         // file sink writes logs.
         Directory.CreateDirectory(Config.ApplicationDataDir);
         Directory.CreateDirectory(Config.LogsDir);
 
-        // Config is replaced only after the directories exist. The update check and the update
-        // interval below must use the loaded values, so keep this line ahead of them.
+        // Config is replaced only after the directories exist. The limits, the update check and the
+        // update interval below must use the loaded values, so keep this line ahead of them.
         Config = gateway.LoadAddInConfig();
+        Limits = new SymbolsLimits(YahooService, Config);
         CheckForUpdates();
 
         // update frequency
@@ -107,6 +106,9 @@ public class ExcelMarketFeedAddIn : IExcelAddIn
     public void AutoClose()
     {
         Log.ForContext<ExcelMarketFeedAddIn>().Information("AutoClose()");
+        // AutoOpen starts both again with a new service and new statistics.
+        YahooService.Facade.QuotesUpdater.Stop();
+        gateway.StopStats();
     }
 
     #region Yahoo

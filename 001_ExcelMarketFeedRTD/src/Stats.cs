@@ -21,8 +21,7 @@ namespace ExcelMarketFeedRTD
 
         public Stats(AddInConfig config, System.Net.Http.HttpClient httpClient)
         {
-            // AutoReset keeps the timer firing every StatsUpdateInterval until the process ends;
-            // nothing here stops it.
+            // AutoReset keeps the timer firing every StatsUpdateInterval until Stop is called.
             this.updateTimer = new Timer(config.StatsUpdateInterval.TotalMilliseconds);
             this.updateTimer.AutoReset = true;
             this.updateTimer.Elapsed += UpdateTimer_Elapsed;
@@ -59,6 +58,11 @@ namespace ExcelMarketFeedRTD
         public void Start()
         {
             this.updateTimer.Start();
+        }
+
+        public void Stop()
+        {
+            this.updateTimer.Stop();
         }
     }
 }

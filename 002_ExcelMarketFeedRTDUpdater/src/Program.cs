@@ -58,11 +58,12 @@ Usage
             Console.WriteLine("Downloading the latest add-in from " + latestVer.AddInUrl + "...");
             string tmpDirPath = CreateTempDir();
             Console.WriteLine("tmpDirPath: " + tmpDirPath);
-            string tmpFile = DownloadTheFile(latestVer.AddInUrl, tmpDirPath);
-            Console.WriteLine("Add-in downloaded to " + tmpFile + ", trying to update...");
 
             try
             {
+                string tmpFile = DownloadTheFile(latestVer.AddInUrl, tmpDirPath);
+                Console.WriteLine("Add-in downloaded to " + tmpFile + ", trying to update...");
+
                 DateTime startedAt = DateTime.Now;
                 int attempt = 0;
                 while (startedAt + retryFor > DateTime.Now)
@@ -144,6 +145,8 @@ Usage
                 process.StartInfo = startInfo;
                 process.Start();
                 process.WaitForExit();
+                if (process.ExitCode != 0)
+                    throw new ApplicationException("Installer exited with code " + process.ExitCode + ".");
             }
         }
 

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using ExcelMarketFeedRTD;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -32,7 +33,8 @@ namespace ExcelMarketFeed.Tests
             File.WriteAllText(Path.Combine(AppDataDir, "config.json"), new JObject
             {
                 ["VersionTxtUrl"] = Url + "/version.txt", ["AddInInstallUrl"] = Url + "/ExcelMarketFeed.exe",
-                ["StatsUpdateUrl"] = Url + "/submit-stats/", ["UpdatesInterval"] = "00:00:01", ["StatsUpdateInterval"] = "00:00:01"
+                ["StatsUpdateUrl"] = Url + "/submit-stats/", ["UpdatesInterval"] = "00:00:01", ["StatsUpdateInterval"] = "00:00:01",
+                ["StocksLimit"] = 20
             }.ToString());
             new ExcelMarketFeedAddIn().AutoOpen();
         }
@@ -58,10 +60,13 @@ namespace ExcelMarketFeed.Tests
             return value;
         }
 
+        public static string Run(string program, params string[] args) => RunUntil(null, program, args);
+
         /// <summary>
-        /// Runs one of the project's programs under Mono, stdin closed, and returns what it printed.
+        /// Runs one of the project's programs under Mono, stdin closed, until it ends or prints a line that starts
+        /// with stopAt, and returns what it printed.
         /// </summary>
-        public static string Run(string program, params string[] args)
+        public static string RunUntil(string stopAt, string program, params string[] args)
         {
             var start = new ProcessStartInfo("mono", string.Join(" ", args.Prepend(program).Select(a => "\"" + a.Replace("\"", "\\\"") + "\"")))
             {
@@ -69,9 +74,18 @@ namespace ExcelMarketFeed.Tests
             };
             using var process = Process.Start(start);
             process.StandardInput.Close();
-            var output = process.StandardOutput.ReadToEnd();
+            var output = new StringBuilder();
+            for (var line = process.StandardOutput.ReadLine(); line != null; line = process.StandardOutput.ReadLine())
+            {
+                output.AppendLine(line);
+                if (stopAt != null && line.StartsWith(stopAt))
+                {
+                    process.Kill();
+                    break;
+                }
+            }
             process.WaitForExit();
-            return output;
+            return output.ToString();
         }
     }
 

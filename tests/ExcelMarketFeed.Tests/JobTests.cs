@@ -105,13 +105,13 @@ namespace ExcelMarketFeed.Tests
         }
 
         [Fact]
-        public void J8_InExcelOneStockPastTheLimitShowsLimitAndSpecialInputsAreEchoed()
+        public void J8_InExcelOneStockPastTheStoredLimitShowsLimitAndSpecialInputsAreEchoed()
         {
-            var formulas = Enumerable.Range(0, 200).Select(i => $"=EMF.YF.Price(\"S{i}\")").Append("=EMF.YF.Price(\"AAPL\")");
-            var output = Run("Excel.exe", formulas.Prepend("60").Prepend("--seconds").Append("=EMF.YF.Root(\"\")").ToArray());
+            var formulas = Enumerable.Range(0, 20).Select(i => $"=EMF.YF.Price(\"S{i}\")").Append("=EMF.YF.Price(\"AAPL\")");
+            var output = Run("Excel.exe", formulas.Prepend("20").Prepend("--seconds").Append("=EMF.YF.Root(\"\")").ToArray());
             var cells = output.Split('\n').Where(l => l.StartsWith("A")).GroupBy(l => l.Split(' ')[0]).Select(g => g.Last()).ToList();
             Assert.Single(cells, c => c.EndsWith("-> #LIMIT!"));
-            Assert.Contains(cells, c => c.StartsWith("A202 ") && c.EndsWith("-> "));
+            Assert.Contains(cells, c => c.StartsWith("A22 ") && c.EndsWith("-> "));
         }
 
         [Fact]
@@ -158,6 +158,13 @@ namespace ExcelMarketFeed.Tests
             Assert.Contains("installed silently", output);
             Assert.Contains("Update completed!", output);
             Assert.False(Directory.Exists(output.Split('\n').Single(l => l.StartsWith("tmpDirPath: ")).Substring(12).Trim()));
+
+            // An installer that exits with 1 (here one that cannot start) fails the attempt, which is tried again.
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ExcelMarketFeedRTD.dll"), Path.Combine(_addIn.Www, "upd", "Broken.exe"));
+            _addIn.Publish("upd/broken.txt", $"v2\n{_addIn.Url}/upd/Broken.exe");
+            var failed = RunUntil("Attempt #2", "ExcelMarketFeedRTDUpdater.exe", _addIn.Url + "/upd/broken.txt", installed, "1");
+            Assert.Contains("Installer exited with code 1.", failed);
+            Assert.DoesNotContain("Update completed!", failed);
 
             File.WriteAllText(Path.Combine(installed, "version.txt"), "v2\nx");
             Assert.Contains("nothing to update", Run("ExcelMarketFeedRTDUpdater.exe", _addIn.Url + "/upd/version.txt", installed));

@@ -91,7 +91,7 @@ namespace ExcelMarketFeed.Tests
         public void AStoredConfigOverridesTheDefaultsAndItsAbsenceLeavesThem()
         {
             var stored = new ExcelMarketDataGateway().LoadAddInConfig();
-            Assert.Equal((TimeSpan.FromSeconds(1), _addIn.Url + "/submit-stats/", 200), (stored.UpdatesInterval, stored.StatsUpdateUrl, stored.StocksLimit));
+            Assert.Equal((TimeSpan.FromSeconds(1), _addIn.Url + "/submit-stats/", 20), (stored.UpdatesInterval, stored.StatsUpdateUrl, stored.StocksLimit));
             var home = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
             try
             {

@@ -74,6 +74,7 @@ namespace ExcelMarketFeedLib.Yahoo
         private readonly YahooFacade _facade;
         private readonly ConcurrentDictionary<string, bool> _symbols = new();
         private readonly ConcurrentDictionary<string, Quote> _quotes = new();
+        private volatile bool _stopped;
 
         public event EventHandler Updated;
 
@@ -87,10 +88,15 @@ namespace ExcelMarketFeedLib.Yahoo
             new Thread(Run) { IsBackground = true, Name = "QuotesUpdater" }.Start();
         }
 
+        /// <summary>
+        /// Ends the rounds after the current one.
+        /// </summary>
+        public void Stop() => _stopped = true;
+
         private void Run()
         {
             var lastRound = DateTime.MinValue;
-            while (true)
+            while (!_stopped)
             {
                 if (DateTime.UtcNow - lastRound >= _facade.Config.UpdateInterval)
                 {
