@@ -71,7 +71,7 @@ Usage
                     try
                     {
                         Console.WriteLine($"Attempt #{attempt += 1}...");
-                        RunUpdater(tmpFile);
+                        RunInstaller(tmpFile);
                         Console.WriteLine("Update completed!");
                         return;
                     }
@@ -135,11 +135,11 @@ Usage
             return tmpDirPath;
         }
 
-        private static void RunUpdater(string updaterPath)
+        private static void RunInstaller(string installerPath)
         {
             using (Process process = new Process())
             {
-                ProcessStartInfo startInfo = new ProcessStartInfo(updaterPath);
+                ProcessStartInfo startInfo = new ProcessStartInfo(installerPath);
                 startInfo.Arguments = "/S";
                 startInfo.UseShellExecute = false;
                 process.StartInfo = startInfo;
