@@ -9,7 +9,7 @@ using static ExcelMarketFeedRTD.ExcelMarketFeedAddIn;
 namespace ExcelMarketFeed.Tests
 {
     /// <summary>
-    /// One test a job (J1-J11 in DESIGN.md), through the add-in's worksheet functions as Excel calls them.
+    /// One test a job, through the add-in's worksheet functions as Excel calls them.
     /// </summary>
     [Collection("AddIn")]
     public class JobTests
@@ -22,7 +22,7 @@ namespace ExcelMarketFeed.Tests
         }
 
         [Fact]
-        public void J1_AutoOpenSetsUpLoggingAndAppliesTheStoredUpdateInterval()
+        public void AutoOpenSetsUpLoggingAndAppliesTheStoredUpdateInterval()
         {
             var log = Directory.GetFiles(Path.Combine(_addIn.AppDataDir, "logs")).Single();
             using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
@@ -32,7 +32,7 @@ namespace ExcelMarketFeed.Tests
         }
 
         [Fact]
-        public void J2_QuoteFieldsEqualTheServersQuoteAndFollowItsChanges()
+        public void QuoteFieldsEqualTheServersQuoteAndFollowItsChanges()
         {
             var fields = new (Func<string, object> Function, string Field)[]
             {
@@ -53,14 +53,14 @@ namespace ExcelMarketFeed.Tests
         }
 
         [Fact]
-        public void J3_ExDividendDateIsTheEpochFieldAsADate()
+        public void ExDividendDateIsTheEpochFieldAsADate()
         {
             var expected = DateTimeOffset.FromUnixTimeSeconds((long)_addIn.Quote("MSFT")["dividendDate"]).UtcDateTime;
             Assert.Equal(expected, Cell(() => YahooExDividendDate("MSFT")));
         }
 
         [Fact]
-        public void J4_ContractDetailsComeFromTheOptionSymbol()
+        public void ContractDetailsComeFromTheOptionSymbol()
         {
             Assert.Equal(new DateTime(2026, 12, 18), Cell(() => YahooExpiry("AAPL261218P00152500")));
             Assert.Equal("AAPL", Cell(() => YahooRoot("AAPL261218P00152500")));
@@ -69,14 +69,14 @@ namespace ExcelMarketFeed.Tests
         }
 
         [Fact]
-        public void J5_OptionLookupFindsTheContractOneStrikeAboveTheSpotAtTheSecondExpiry()
+        public void OptionLookupFindsTheContractOneStrikeAboveTheSpotAtTheSecondExpiry()
         {
             var expiry = DateTimeOffset.FromUnixTimeSeconds((long)_addIn.Get("/v7/finance/options/MSFT")["optionChain"]["result"][0]["expirationDates"][1]);
             Assert.Equal($"MSFT{expiry:yyMMdd}C00485000", Cell(() => YahooOptionLookup("MSFT", 1, 478.2m, 1, "call")));
         }
 
         [Fact]
-        public void J6_ServerStatsShowTheMonitorAndTheSession()
+        public void ServerStatsShowTheMonitorAndTheSession()
         {
             YahooStats("nosuchfield");
             Assert.Equal((string)_addIn.Quote("^GSPC")["marketState"], Cell(() => YahooStats("marketstate")));
@@ -88,7 +88,7 @@ namespace ExcelMarketFeed.Tests
         }
 
         [Fact]
-        public void J7_HistoryEqualsTheServersChartNewestFirst()
+        public void HistoryEqualsTheServersChartNewestFirst()
         {
             YahooHistoricClose("NOPE", 1);
             var chart = _addIn.Get("/v8/finance/chart/AAPL?range=1y&interval=1d")["chart"]["result"][0];
@@ -105,7 +105,7 @@ namespace ExcelMarketFeed.Tests
         }
 
         [Fact]
-        public void J8_InExcelOneStockPastTheStoredLimitShowsLimitAndSpecialInputsAreEchoed()
+        public void InExcelOneStockPastTheStoredLimitShowsLimitAndSpecialInputsAreEchoed()
         {
             var formulas = Enumerable.Range(0, 20).Select(i => $"=EMF.YF.Price(\"S{i}\")").Append("=EMF.YF.Price(\"AAPL\")");
             var output = Run("Excel.exe", formulas.Prepend("20").Prepend("--seconds").Append("=EMF.YF.Root(\"\")").ToArray());
@@ -115,7 +115,7 @@ namespace ExcelMarketFeed.Tests
         }
 
         [Fact]
-        public void J9_ANewerPublishedVersionOffersTheInstallUrl()
+        public void ANewerPublishedVersionOffersTheInstallUrl()
         {
             var gateway = new ExcelMarketDataGateway();
             var config = gateway.LoadAddInConfig();
@@ -133,7 +133,7 @@ namespace ExcelMarketFeed.Tests
         }
 
         [Fact]
-        public void J10_StatsArePostedWithTheVersionAndTheActiveFormulas()
+        public void StatsArePostedWithTheVersionAndTheActiveFormulas()
         {
             Cell(() => YahooPrice("AAPL"));
             var stats = Path.Combine(_addIn.Www, "stats.log");
@@ -146,7 +146,7 @@ namespace ExcelMarketFeed.Tests
         }
 
         [Fact]
-        public void J11_TheUpdaterInstallsANewerVersionAndLeavesTheSameAlone()
+        public void TheUpdaterInstallsANewerVersionAndLeavesTheSameAlone()
         {
             var installed = Directory.CreateDirectory(Path.Combine(_addIn.Dir, "installed")).FullName;
             Directory.CreateDirectory(Path.Combine(_addIn.Www, "upd"));
